@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Globalization;
 using System.Xml;
 using System.Collections.Generic;
 
@@ -37,6 +38,8 @@ namespace NBP
                         Boolean bad = false;
                         int n = 7;
                         List<Currency> currencies = new List<Currency>();
+                        // Base address of the NBP Web API; NBP_API points it elsewhere, e.g. at a stand-in.
+                        string api = Environment.GetEnvironmentVariable("NBP_API") ?? "https://api.nbp.pl/api/";
 
                         ServicePointManager.Expect100Continue = true;
                         // TLS 1.2 is set before any request is made, because .NET Framework 4.5
@@ -51,7 +54,7 @@ namespace NBP
 
                             try
                             {
-                                string uri = String.Format("https://api.nbp.pl/api/exchangerates/tables/a/{0}-{1:00}-{2:00}/", Date.Year, Date.Month, Date.Day);
+                                string uri = String.Format("{0}exchangerates/tables/a/{1}-{2:00}-{3:00}/", api, Date.Year, Date.Month, Date.Day);
 
                                 string data;
                                 using (WebClient wc = new WebClient())
@@ -134,7 +137,7 @@ namespace NBP
 
                                 try
                                 {
-                                    string uri = String.Format("https://api.nbp.pl/api/exchangerates/tables/b/{0}-{1:00}-{2:00}/", Date.Year, Date.Month, Date.Day);
+                                    string uri = String.Format("{0}exchangerates/tables/b/{1}-{2:00}-{3:00}/", api, Date.Year, Date.Month, Date.Day);
 
                                     string data;
                                     using (WebClient wc = new WebClient())
@@ -208,8 +211,9 @@ namespace NBP
                                     {
                                         decimal value;
                                         // Entries without a parseable Mid value are left out. A
-                                        // null Value makes TryParse return false.
-                                        if (decimal.TryParse(currency.Value, out value))
+                                        // null Value makes TryParse return false. Value holds a
+                                        // comma, so it is read with the Polish culture.
+                                        if (decimal.TryParse(currency.Value, NumberStyles.Number, CultureInfo.GetCultureInfo("pl-PL"), out value))
                                             sw.WriteLine(String.Format("{0} {1}", currency.Code, value));
                                     }
                                 }
