@@ -89,8 +89,8 @@ namespace NBP
                             catch (WebException ex)
                             {
                                 // n counts the dates left to try. With n = 7, a 404 chain tries
-                                // the requested day plus up to six earlier days, and stops once n
-                                // reaches 1.
+                                // the requested day plus up to six earlier days; a failure on the
+                                // last one, or any error other than a 404, marks the run as bad.
                                 if (n > 1)
                                 {
                                     try
@@ -107,8 +107,7 @@ namespace NBP
                                         }
                                         else
                                         {
-                                            if (ex.Message.Contains("400"))
-                                                bad = true;
+                                            bad = true;
                                         }
                                     }
                                     catch
@@ -116,6 +115,8 @@ namespace NBP
                                         bad = true;
                                     }
                                 }
+                                else
+                                    bad = true;
                             }
                             catch
                             {
@@ -181,8 +182,7 @@ namespace NBP
                                             }
                                             else
                                             {
-                                                if (ex.Message.Contains("400"))
-                                                    bad = true;
+                                                bad = true;
                                             }
                                         }
                                         catch
@@ -190,6 +190,8 @@ namespace NBP
                                             bad = true;
                                         }
                                     }
+                                    else
+                                        bad = true;
                                 }
                                 catch
                                 {

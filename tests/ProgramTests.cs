@@ -88,10 +88,42 @@ namespace NBP.Tests
         }
 
         [Fact]
-        public void WritesZeroWhenTurnedAwayOrUnreachable()
+        public void WritesZeroWhenTurnedAwayUnreachableOrNoTableIsFound()
         {
             Assert.Equal(new[] { "0" }, Rates(api + "api/", "991231"));
             Assert.Equal(new[] { "0" }, Rates(String.Format("http://localhost:{0}/api/", FreePort()), "240115"));
+            // No table A within seven days, then no table B within fourteen.
+            Assert.Equal(new[] { "0" }, Rates(api + "api/", "240111"));
+            Assert.Equal(new[] { "0" }, Rates(api + "api/", "240201"));
+            // A service that fails one table's requests with 503 and hands the other's on to the stand-in.
+            string failing = "a";
+            string flaky = String.Format("http://localhost:{0}/", FreePort());
+            using (HttpListener listener = new HttpListener())
+            {
+                listener.Prefixes.Add(flaky);
+                listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext context = listener.GetContext();
+                            string path = context.Request.Url.AbsolutePath;
+                            byte[] body = path.Contains("/tables/" + failing + "/") ? new byte[0] : new WebClient().DownloadData(api + path.Substring(1));
+                            context.Response.StatusCode = body.Length > 0 ? 200 : 503;
+                            context.Response.OutputStream.Write(body, 0, body.Length);
+                            context.Response.Close();
+                        }
+                    }
+                    catch
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+                Assert.Equal(new[] { "0" }, Rates(flaky + "api/", "240110"));
+                failing = "b";
+                Assert.Equal(new[] { "0" }, Rates(flaky + "api/", "240115"));
+            }
         }
     }
 }
