@@ -33,7 +33,7 @@ namespace NBP
                         DateTime Date = new DateTime(iyy, imm, idd);
                         // Keeps the requested date. Date moves backwards during retries, but the
                         // file name and the table b restart both use this value.
-                        DateTime lessDate = Date;
+                        DateTime requestedDate = Date;
                         Boolean done = false;
                         Boolean bad = false;
                         int n = 7;
@@ -130,7 +130,7 @@ namespace NBP
                             // Table b uses a wider window of up to 14 dates. It restarts from the
                             // requested day, not from the day where table a was found.
                             n = 14;
-                            Date = lessDate;
+                            Date = requestedDate;
 
                             do
                             {
@@ -199,7 +199,7 @@ namespace NBP
                             } while (!done);
                         }
 
-                        using (FileStream stream = new FileStream(Path.Combine(Directory.GetCurrentDirectory(), String.Format("ks{0:yyMMdd}.txt", lessDate)), FileMode.Create, FileAccess.Write))
+                        using (FileStream stream = new FileStream(Path.Combine(Directory.GetCurrentDirectory(), String.Format("ks{0:yyMMdd}.txt", requestedDate)), FileMode.Create, FileAccess.Write))
                         {
                             using (StreamWriter sw = new StreamWriter(stream))
                             {
